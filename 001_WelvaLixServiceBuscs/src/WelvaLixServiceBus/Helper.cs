@@ -8,8 +8,6 @@ using Microsoft.Web.Services2;
 using WSA=Microsoft.Web.Services2.Addressing;
 using WST=System.Web.Services.Protocols;
 using Microsoft.Web.Services2.Xml;
-using Microsoft.Web.Services2.Configuration;
-using Microsoft.Web.Services2.Serialization;
 
 namespace WelvaLix.ServiceBus.Util {
 	public sealed class Helper {

@@ -11,11 +11,7 @@ using System.Diagnostics;
 using Microsoft.Web.Services2;
 using Microsoft.Web.Services2.Addressing;
 using Microsoft.Web.Services2.Messaging;
-using Microsoft.Web.Services2.Policy;
-using Microsoft.Web.Services2.Security;
-using Microsoft.Web.Services2.Security.X509;
 using Microsoft.Web.Services2.Xml;
-using Microsoft.Web.Services2.Configuration;
 
 using WelvaLix.ServiceBus.Util;
 using WelvaLix.ServiceBus.Configuration;

@@ -9,7 +9,6 @@ using System.Xml;
 using System.Runtime.Remoting.Messaging;
 
 using WelvaLix.ServiceBus;
-using WelvaLix.ServiceBus.Remoting;
 using WelvaLix.ServiceBus.Util;
 using WelvaLix.ServiceBus.Messages;
 using WelvaLix.ServiceBus.Configuration;
@@ -519,37 +518,15 @@ namespace ServiceBusWinTester
 		}
 
 		delegate int AddToListBox(object text);
+		delegate void AddXmlTextToListBox(ListBox lb, string xmlstr);
 		private void AddXmlFormattedTextToLB(ListBox lb, string xmlstr)
 		{
 			int i = lb.Items.Count;
 			bool b = true;
 			if(lb.InvokeRequired==true)
 			{
-				object o;
-				if(i>0 && b==false) //keep the last to the same-line layout
-					o = lb.Invoke(new RemoveAtListBox(lb.Items.RemoveAt),new object[]{i-1});
-				else if(i>m_MaxNumberOfLBItems)
-				{
-					if(b)
-						o = lb.Invoke(new RemoveAtListBox(lb.Items.RemoveAt),new object[]{0});
-				}
-				string[] astr = xmlstr.Split("\n".ToCharArray());
-				if(astr.Length>1)
-				{
-					string[] astr2 = astr[1].Split(" ".ToCharArray());
-					for(int j=0; j<astr2.Length; j++)
-					{
-						if(astr2[j]!=null && astr2[j].Length!=0)
-							lb.SelectedIndex = (int)lb.Invoke(new AddToListBox(lb.Items.Add),new object[]{"  "+astr2[j].TrimEnd("\r".ToCharArray())} );
-					}
-					for(int j=2; j<astr.Length; j++)
-					{
-						if(astr[j]!=null)
-							lb.SelectedIndex = (int)lb.Invoke(new AddToListBox(lb.Items.Add),new object[]{astr[j].TrimEnd("\r".ToCharArray())} );
-					}
-				}
-				else
-					lb.SelectedIndex = (int)lb.Invoke(new AddToListBox(lb.Items.Add),new object[]{xmlstr} );
+				// the ListBox is changed on its own thread only: from another one, Mono's X11 driver hangs
+				lb.Invoke(new AddXmlTextToListBox(AddXmlFormattedTextToLB), new object[]{lb, xmlstr});
 			}
 			else
 			{
@@ -993,6 +970,16 @@ namespace ServiceBusWinTester
 
 		private delegate int AddToTreeView(TreeNode node);
 		private delegate void InsertToTreeView(int index, TreeNode node);
+
+		private void AddNodeToTheTreeView(TreeView tv, TreeNode node)
+		{
+			TreeNode root = tv.Nodes[0];
+			if(tv.InvokeRequired)
+				tv.Invoke(new AddToTreeView(root.Nodes.Add), new object[]{node});
+			else
+				lock(tv)
+					root.Nodes.Add(node);
+		}
 
 		private delegate void RemoveAtListBox(int index);
 		

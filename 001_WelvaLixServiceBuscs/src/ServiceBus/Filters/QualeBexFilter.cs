@@ -12,6 +12,8 @@ using WelvaLix.ServiceBus.Util;
 
 namespace WelvaLix.ServiceBus.Filters
 {
+	using ServiceConfig = System.EnterpriseServices.ServiceConfig;
+
 	#region Class SendMessageInputFilter
 	public class SendMessageInputFilter : SoapInputFilter
 	{

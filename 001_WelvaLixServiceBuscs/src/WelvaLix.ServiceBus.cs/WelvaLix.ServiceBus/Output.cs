@@ -4,12 +4,7 @@ using System.Web;
 using System.Web.UI;
 using Microsoft.Web.Services2;
 using Microsoft.Web.Services2.Addressing;
-using Microsoft.Web.Services2.Dime;
-using Microsoft.Web.Services2.Security;
 using Microsoft.Web.Services2.Messaging;
-using Microsoft.Web.Services2.StreamDime.Messaging;
-using Microsoft.Web.Services2.StreamDime.Addressing;
-using Microsoft.Web.Services2.StreamDime;
 
 using WelvaLix.ServiceBus.Util;
 using WelvaLix.ServiceBus.Messages;

@@ -7,9 +7,7 @@ using System.EnterpriseServices;
 using Microsoft.Web.Services2;
 using Microsoft.Web.Services2.Messaging;
 using Microsoft.Web.Services2.Addressing;
-using Microsoft.Web.Services2.Configuration;
 using WelvaLix.ServiceBus.Configuration;
-using WelvaLix.ServiceBus.Transactions;	
 using WelvaLix.ServiceBus.Util;
 
 namespace WelvaLix.ServiceBus

@@ -7,7 +7,6 @@ using System.Configuration;
 using System.EnterpriseServices;
 using System.Runtime.Remoting.Contexts;
 using Microsoft.Web.Services2.Addressing;
-using Microsoft.Web.Services2.Dime;
 using Microsoft.Web.Services2.Messaging;
 using WelvaLix.ServiceBus;
 using WelvaLix.ServiceBus.Configuration;
@@ -16,6 +15,8 @@ using WelvaLix.ServiceBus.Util;
 
 namespace WelvaLix.ServiceBus.Messages
 {
+	using Action = Microsoft.Web.Services2.Addressing.Action;
+
 	/// <summary>
 	/// EventTo Message Class
 	/// </summary>

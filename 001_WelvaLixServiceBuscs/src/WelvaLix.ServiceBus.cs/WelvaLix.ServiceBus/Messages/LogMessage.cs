@@ -7,8 +7,6 @@ using System.Configuration;
 using System.Runtime.Remoting;
 using Microsoft.Web.Services2;
 using Microsoft.Web.Services2.Addressing;
-using Microsoft.Web.Services2.Dime;
-using Microsoft.Web.Services2.Configuration;
 using Microsoft.Web.Services2.Messaging;
 using WelvaLix.ServiceBus.Configuration;
 using WelvaLix.ServiceBus.Util;
