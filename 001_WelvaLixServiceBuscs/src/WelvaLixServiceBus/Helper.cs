@@ -35,7 +35,7 @@ namespace WelvaLix.ServiceBus.Util {
 				xtw.Flush();
 				xtw.Close();
 			}
-			sb.Replace("utf-16","utf-8", 0, 100);
+			sb.Replace("utf-16","utf-8", 0, Math.Min(100, sb.Length));
 			if (footer != null) 
 				sb.Append(footer);
 
