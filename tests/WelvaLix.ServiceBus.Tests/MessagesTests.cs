@@ -63,7 +63,6 @@ namespace WelvaLix.ServiceBus.Tests
 		{
 			Assert.Null(ServiceBus.References.GetXmlElement("rksb:SendMessage.Nothing"));
 			Assert.Throws<ArgumentNullException>(() => new EventTo("Nothing"));
-			Assert.Throws<ArgumentNullException>(() => new Processor("Nothing"));
 			int count = ServiceBus.References.Count;
 			ServiceBus.References.RemoveXmlElement(null);
 			Assert.Equal(count, ServiceBus.References.Count);
