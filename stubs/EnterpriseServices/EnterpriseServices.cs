@@ -41,7 +41,7 @@ namespace System.EnterpriseServices
 	internal class Domain
 	{
 		public TransactionScope Scope;
-		public TransactionVote Vote = TransactionVote.Abort;
+		public TransactionVote Vote = TransactionVote.Commit;
 	}
 
 	public sealed class ServiceDomain
