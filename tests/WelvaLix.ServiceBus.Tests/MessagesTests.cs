@@ -1,4 +1,5 @@
 using System;
+using System.Reflection;
 using System.Xml;
 using Microsoft.Web.Services2;
 using WelvaLix.ServiceBus.Configuration;
@@ -63,6 +64,9 @@ namespace WelvaLix.ServiceBus.Tests
 		{
 			Assert.Null(ServiceBus.References.GetXmlElement("rksb:SendMessage.Nothing"));
 			Assert.Throws<ArgumentNullException>(() => new EventTo("Nothing"));
+			Assert.Throws<ArgumentNullException>(() => new Processor("NoSuchRef"));
+			// The test host swallows a finalizer's exception (legacyUnhandledExceptionPolicy), a program dies of it.
+			typeof(Processor).GetMethod("Finalize", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(new Processor(), null);
 			int count = ServiceBus.References.Count;
 			ServiceBus.References.RemoveXmlElement(null);
 			Assert.Equal(count, ServiceBus.References.Count);
@@ -75,8 +79,10 @@ namespace WelvaLix.ServiceBus.Tests
 				+ "<rksb:ServiceConfig " + Namespaces + "><rksb:Service ref='EchoService' name='Copy'/></rksb:ServiceConfig></Body>");
 
 			Assert.Equal("t", Helper.SelectXmlElement(body, "LogMessage").GetAttribute("text"));
-			Assert.NotNull(Helper.RemoveXmlElement(body, "MessageBody"));
+			Assert.Equal("t", Helper.RemoveXmlElement(body, "LogMessage").GetAttribute("text"));
 			Assert.Null(Helper.SelectXmlElement(body, "LogMessage"));
+			Assert.NotNull(Helper.RemoveXmlElement(body, "MessageBody"));
+			Assert.Null(Helper.SelectXmlElement(body, "MessageBody"));
 
 			ServiceConfig config = Helper.GetServiceConfig(body);
 			Assert.Equal("Copy", config.Name);

@@ -61,7 +61,7 @@ namespace WelvaLix.ServiceBus.Util {
 		{
 			XmlElement selected = SelectXmlElement(element, localname);
 			if (selected != null) 
-				return element.RemoveChild(selected) as XmlElement;
+				return selected.ParentNode.RemoveChild(selected) as XmlElement;
 			return null;
 		}
 

@@ -76,6 +76,8 @@ namespace WelvaLix.ServiceBus
 
 		~Processor()
 		{
+			if( _config == null )
+				return;
 			Trace.WriteLine( String.Format("Processor[{0}]: Processor has been shutdown", _config.Name) );
 			if( Config.EnableLog && Config.Name == "Bootstrapper")
 				SoapTransport.DispatchFailed -= new SoapTransport.DispatchFailedEventHandler(this.OnDispatchFailed);
