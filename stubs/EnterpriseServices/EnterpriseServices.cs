@@ -90,7 +90,6 @@ namespace System.EnterpriseServices
 			if (Current == null)
 				throw new InvalidOperationException("ServiceDomain.Leave: no ServiceDomain has been entered on this thread");
 			Domain domain = _domains.Pop();
-			ContextUtil.LastVote = domain.Vote;
 			if (domain.Vote == TransactionVote.Commit)
 				domain.Scope.Complete();
 			domain.Scope.Dispose();
@@ -99,9 +98,6 @@ namespace System.EnterpriseServices
 
 	public sealed class ContextUtil
 	{
-		[ThreadStatic]
-		internal static TransactionVote LastVote;
-
 		private ContextUtil()
 		{
 		}
@@ -113,7 +109,7 @@ namespace System.EnterpriseServices
 
 		public static TransactionVote MyTransactionVote
 		{
-			get { return ServiceDomain.Current != null ? ServiceDomain.Current.Vote : LastVote; }
+			get { return CurrentDomain().Vote; }
 			set { CurrentDomain().Vote = value; }
 		}
 

@@ -79,8 +79,9 @@ namespace WelvaLix.ServiceBus.Tests
 
 		public void Dispose()
 		{
-			foreach (object o in ServiceBus.Services.Config.Values)
-				SoapReceivers.Remove(((ServiceConfig) o).Epr);
+			foreach (ServiceConfig config in ServiceBus.Services.Config.Values)
+				if (config.Epr != null)
+					SoapReceivers.Remove(config.Epr);
 		}
 
 		public static XmlElement Xml(string xml)

@@ -33,6 +33,13 @@ namespace WelvaLix.ServiceBus.Tests
 			Assert.Equal("Go", new NextTo(next.GetXml(new XmlDocument())).Action.Value);
 			Assert.Throws<ArgumentException>(() => new EventTo(Xml("<rksb:NextTo " + Namespaces + "/>")));
 
+			ServiceBus.References["rksb:LogMessage.Alarm"] = Xml("<rksb:LogMessage " + Namespaces + " name='Alarm' severity='Error' text='Alarm'/>");
+			LogMessage alarm = new LogMessage(Xml("<rksb:LogMessage " + Namespaces + " ref='Alarm' location='There'/>"));
+			ServiceBus.References.Remove("rksb:LogMessage.Alarm");
+			Assert.Equal(Severity.Error, alarm.Severity);
+			Assert.Equal("Alarm", alarm.Text);
+			Assert.Equal("There", alarm.Location);
+
 			SoapEnvelope envelope = ServiceBus.CreateSoapEnvelope(message);
 			Assert.Equal("Echo", envelope.Context.Addressing.Action.Value);
 			Assert.Equal("Hello ServiceBus", envelope.Body.InnerXml);
@@ -56,6 +63,10 @@ namespace WelvaLix.ServiceBus.Tests
 				Assert.Equal("uuid:42", log.GetAttribute("keyId"));
 				Assert.Equal("soap.tcp://localhost:8888/EchoService", log.GetAttribute("addr"));
 				Assert.Equal("v", ((XmlElement) log.SelectSingleNode("*[local-name()='Arg_0']/*")).GetAttribute("value"));
+
+				XmlElement again = new LogMessage(log).GetXml(new XmlDocument());
+				foreach (XmlAttribute attribute in log.Attributes)
+					Assert.Equal(attribute.Prefix == "xmlns" ? "" : attribute.Value, again.GetAttribute(attribute.Name));
 			}
 		}
 

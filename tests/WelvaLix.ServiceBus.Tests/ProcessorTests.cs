@@ -101,6 +101,19 @@ namespace WelvaLix.ServiceBus.Tests
 			ServiceBus.Request(Message("TxService", "Work", "abort", true), null);
 
 			Assert.Equal(new string[] {"Commit", "Rollback"}, TxService.Outcomes.ToArray());
+
+			// the input filters that begin and end a transaction log the vote of the transaction that ended
+			ServiceConfig parent = new ServiceConfig(Xml("<rksb:Service " + Namespaces + " name='TxLog' mode='SingleCall' enableLog='true'/>"));
+			FilterConfig filter = new FilterConfig(Xml("<rksb:Filter " + Namespaces + " name='Tx' type='WelvaLix.ServiceBus.Filters.EndTransactionInputFilter, WelvaLix.ServiceBus'/>"));
+			using (Capture logger = new Capture(Capture.LoggerAddress))
+			{
+				SoapEnvelope envelope = new SoapEnvelope();
+				new BeginTransactionInputFilter(parent, filter).ProcessMessage(envelope);
+				new EndTransactionInputFilter(parent, filter).ProcessMessage(envelope);
+
+				Assert.False(ContextUtil.IsInTransaction);
+				Assert.Equal("Commit", logger.WaitForLog("TxLog", "TxEnd").SelectSingleNode("*[local-name()='Arg_1']").InnerText);
+			}
 		}
 
 		[Fact]

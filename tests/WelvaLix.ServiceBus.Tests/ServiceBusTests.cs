@@ -1,5 +1,6 @@
 using System;
 using System.Configuration;
+using System.IO;
 using System.Xml;
 using Microsoft.Web.Services2;
 using Microsoft.Web.Services2.Addressing;
@@ -27,6 +28,21 @@ namespace WelvaLix.ServiceBus.Tests
 				Exception e = Assert.Throws<Exception>(() => ServiceBus.Boot("main", "NoSuchMessage"));
 				Assert.Equal("Can't send a bootstrap message", e.Message);
 				Assert.Throws<ConfigurationException>(() => ServiceBus.Load("nosuchbus"));
+
+				// a boot message with no body asks the Bootstrapper to open all the services: boot a copy of the config without it
+				string file = Path.GetTempFileName();
+				File.WriteAllText(file, File.ReadAllText(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile)
+					.Replace("<rksb:MessageBody><rksb:OpenServices><rksb:Service>*</rksb:Service></rksb:OpenServices></rksb:MessageBody>", ""));
+				AppDomainSetup setup = AppDomain.CurrentDomain.SetupInformation;
+				setup.ConfigurationFile = file;
+				AppDomain domain = AppDomain.CreateDomain("BareBoot", null, setup);
+				try {
+					domain.DoCallBack(() => ServiceBus.Boot("main"));
+				}
+				finally {
+					AppDomain.Unload(domain);
+					File.Delete(file);
+				}
 			}
 		}
 
@@ -73,6 +89,21 @@ namespace WelvaLix.ServiceBus.Tests
 			Assert.Same(loaded["WinFormSink"], ServiceBus.Services.Config[Epr("WinFormSink").Address.Value]);
 			ServiceBus.Close();
 			Assert.False(SoapReceivers.Contains(Epr("EchoService")));
+		}
+
+		[Fact]
+		public void OpenAndCloseGoPastAnOffServiceAndASingleCallServiceWithoutEndpoint()
+		{
+			ServiceBus.LoadServices(new Services(new object[] {
+				new ServiceConfig(Xml("<rksb:Service " + Namespaces + " name='Idle' mode='Off'><wsa:EndpointReference><wsa:Address>soap.tcp://localhost:8888/Idle</wsa:Address></wsa:EndpointReference></rksb:Service>")),
+				new ServiceConfig(Xml("<rksb:Service " + Namespaces + " name='Anywhere' mode='SingleCall'/>"))}));
+
+			ServiceBus.Open();
+			Assert.True(SoapReceivers.Contains(Epr("EchoService")));
+			Assert.False(SoapReceivers.Contains(Epr("Idle")));
+			ServiceBus.Close();
+			Assert.False(SoapReceivers.Contains(Epr("EchoService")));
+			Assert.False(SoapReceivers.Contains(Epr("EventSink")));
 		}
 
 		[Fact]

@@ -64,7 +64,10 @@ namespace WelvaLix.ServiceBus
 					if(m!=null && m.Action!=null)
 					{
 						if(m.MessageBody==null)
+						{
+							m.MessageBody = new MessageBody();
 							m.MessageBody.Add(new OpenServices(new string[] {"*"}).GetXml(new XmlDocument()));
+						}
 						RequestResponse(m, null);
 						CloseService(Bootstrapper);
 					}
@@ -173,7 +176,7 @@ namespace WelvaLix.ServiceBus
 					else if (config.Mode == ConfigMode.SingleCall) {
 						Microsoft.Web.Services2.Messaging.SoapReceivers.Add(config.Epr, config.Type);
 					}
-					else if (config.Mode == ConfigMode.On) {
+					else if (config.Mode == ConfigMode.On || config.Mode == ConfigMode.Off) {
 					}
 					else 
 						throw new ConfigurationException("Can't activate a service - wrong mode/type");
@@ -338,7 +341,7 @@ namespace WelvaLix.ServiceBus
 					else
 						throw new ConfigurationException("Can't activate a service - wrong mode/type");
 				}
-				else
+				else if (config.Mode != ConfigMode.SingleCall)
 					throw new ConfigurationException("Missing an EndpointReference");				
 			} 
 			else

@@ -403,12 +403,13 @@ namespace WelvaLix.ServiceBus.Filters
 					ContextUtil.SetComplete();
 				else
 					ContextUtil.SetAbort();
+				TransactionVote vote = ContextUtil.MyTransactionVote;
 				ServiceDomain.Leave();
 				if(Parent.EnableLog)
 				{
 					string eventstr = envelope.Fault == null ? "TxEnd" : "SoapFault";
 					Parent.Log(Severity.Information, Category.InputFilter, FullName
-						, 1101, eventstr, envelope, rksb, ContextUtil.MyTransactionVote);
+						, 1101, eventstr, envelope, rksb, vote);
 				}
 			}
 			else if(Parent.EnableLog)

@@ -146,8 +146,25 @@ namespace WelvaLix.ServiceBus.Messages
         public LogMessage(LogMessage obj)
             : this()
         {
+            this.Copy(obj);
         }
         #endregion
+
+        public void Copy(LogMessage message)
+        {
+            _name = message.Name;
+            _refname = message.RefName;
+            _created = message.Created;
+            _keyId = message.Key;
+            _severity = message.Severity;
+            _category = message.Category;
+            _eventId = message.EventId;
+            _location = message.Location;
+            _text = message.Text;
+            _locationAddress = message.LocationAddress;
+            _locationName = message.LocationName;
+            base.AnyElements.AddRange(message.AnyElements);
+        }
 
         #region XmlableInterface
         public override XmlElement GetXml(XmlDocument document)
@@ -214,9 +231,31 @@ namespace WelvaLix.ServiceBus.Messages
                     if (refElem != null)
                     {
                         LogMessage message = new LogMessage(refElem);
+                        this.Copy(message);
                     }
                     this.RefName = refName;
                 }             
+
+                if (element.HasAttribute("name"))
+                    Name = element.GetAttribute("name");
+                if (element.HasAttribute("location"))
+                    Location = element.GetAttribute("location");
+                if (element.HasAttribute("addr"))
+                    LocationAddress = new Uri(element.GetAttribute("addr"));
+                if (element.HasAttribute("text"))
+                    Text = element.GetAttribute("text");
+                if (element.HasAttribute("eventId"))
+                    EventId = Convert.ToInt32(element.GetAttribute("eventId"));
+                if (element.HasAttribute("severity"))
+                    Severity = (Severity)Enum.Parse(typeof(Severity), element.GetAttribute("severity"));
+                if (element.HasAttribute("category"))
+                    Category = (Category)Enum.Parse(typeof(Category), element.GetAttribute("category"));
+                if (element.HasAttribute("src"))
+                    LocationName = element.GetAttribute("src");
+                if (element.HasAttribute("keyId"))
+                    Key = new Uri(element.GetAttribute("keyId"));
+                if (element.HasAttribute("created"))
+                    _created = DateTime.ParseExact(element.GetAttribute("created"), "MM/dd/yyyy hh:mm:ss.fff tt", null);
             }
 
             // Process Inner Elements
