@@ -735,18 +735,18 @@ namespace ServiceBusWinTester
 									if(sr.GetType().IsSubclassOf(typeof(Processor) )) 
 									{
 										WelvaLix.ServiceBus.Processor pro = sr as WelvaLix.ServiceBus.Processor;
-										string info =  string.Format("Service = {0},  mode=Singleton, Epr={1}", pro.Config.Name, ((OpenAttributeUriElement)epr.Address).Value.ToString() );
+										string info =  string.Format("Service = {0},  mode=Singleton, Epr={1}", pro.Config.Name, epr == null ? "" : ((OpenAttributeUriElement)epr.Address).Value.ToString() );
 										AddXmlFormattedTextToLB(listBoxResult, info);
 									}
 									else
 									{
-										string info =  string.Format("Service = {0},  mode=Singleton, Epr={1}", sr.GetType().Name, ((OpenAttributeUriElement)epr.Address).Value.ToString() );
+										string info =  string.Format("Service = {0},  mode=Singleton, Epr={1}", sr.GetType().Name, epr == null ? "" : ((OpenAttributeUriElement)epr.Address).Value.ToString() );
 										AddXmlFormattedTextToLB(listBoxResult, info);
 									}
 								}
 								else if(de.Value is Type)
 								{
-									string info =  string.Format("Service = {0},  mode=SingleCall, Epr={1}", (de.Value as Type).Name, ((OpenAttributeUriElement)epr.Address).Value.ToString() );
+									string info =  string.Format("Service = {0},  mode=SingleCall, Epr={1}", (de.Value as Type).Name, epr == null ? "" : ((OpenAttributeUriElement)epr.Address).Value.ToString() );
 									AddXmlFormattedTextToLB(listBoxResult, info);
 								}
 							}
@@ -968,17 +968,16 @@ namespace ServiceBusWinTester
 			}
 		}
 
-		private delegate int AddToTreeView(TreeNode node);
+		private delegate void AddToTreeView(TreeView tv, TreeNode node);
 		private delegate void InsertToTreeView(int index, TreeNode node);
 
 		private void AddNodeToTheTreeView(TreeView tv, TreeNode node)
 		{
-			TreeNode root = tv.Nodes[0];
 			if(tv.InvokeRequired)
-				tv.Invoke(new AddToTreeView(root.Nodes.Add), new object[]{node});
+				tv.Invoke(new AddToTreeView(AddNodeToTheTreeView), new object[]{tv, node});
 			else
 				lock(tv)
-					root.Nodes.Add(node);
+					tv.Nodes[0].Nodes.Add(node);
 		}
 
 		private delegate void RemoveAtListBox(int index);
