@@ -729,24 +729,24 @@ namespace ServiceBusWinTester
 									if(epr != null)
 									{
 										bool isContained = SoapReceivers.Contains(epr);
-										Trace.WriteLine(string.Format("SoapReceivers.Contains({0})={1}", ((OpenAttributeUriElement)epr.Address).Value.ToString(), isContained));
+										Trace.WriteLine(string.Format("SoapReceivers.Contains({0})={1}", epr.Address.Value.ToString(), isContained));
 									}
 									SoapReceiver sr = de.Value as SoapReceiver;
 									if(sr.GetType().IsSubclassOf(typeof(Processor) )) 
 									{
 										WelvaLix.ServiceBus.Processor pro = sr as WelvaLix.ServiceBus.Processor;
-										string info =  string.Format("Service = {0},  mode=Singleton, Epr={1}", pro.Config.Name, epr == null ? "" : ((OpenAttributeUriElement)epr.Address).Value.ToString() );
+										string info =  string.Format("Service = {0},  mode=Singleton, Epr={1}", pro.Config.Name, epr == null ? "" : epr.Address.Value.ToString() );
 										AddXmlFormattedTextToLB(listBoxResult, info);
 									}
 									else
 									{
-										string info =  string.Format("Service = {0},  mode=Singleton, Epr={1}", sr.GetType().Name, epr == null ? "" : ((OpenAttributeUriElement)epr.Address).Value.ToString() );
+										string info =  string.Format("Service = {0},  mode=Singleton, Epr={1}", sr.GetType().Name, epr == null ? "" : epr.Address.Value.ToString() );
 										AddXmlFormattedTextToLB(listBoxResult, info);
 									}
 								}
 								else if(de.Value is Type)
 								{
-									string info =  string.Format("Service = {0},  mode=SingleCall, Epr={1}", (de.Value as Type).Name, epr == null ? "" : ((OpenAttributeUriElement)epr.Address).Value.ToString() );
+									string info =  string.Format("Service = {0},  mode=SingleCall, Epr={1}", (de.Value as Type).Name, epr == null ? "" : epr.Address.Value.ToString() );
 									AddXmlFormattedTextToLB(listBoxResult, info);
 								}
 							}
@@ -852,7 +852,7 @@ namespace ServiceBusWinTester
 					throw new Exception("Can't initialize object from the XmlElement");
 
 				if(checkBoxSelectSB.Checked)
-					textBoxEpr.Text = ((OpenAttributeUriElement)request.Epr.Address).Value.ToString();
+					textBoxEpr.Text = request.Epr.Address.Value.ToString();
 
 				EndpointReference epr = checkBoxSelectSB.Checked?null:new EndpointReference(new Uri(textBoxEpr.Text));
 
@@ -905,7 +905,7 @@ namespace ServiceBusWinTester
 					throw new Exception("Can't initialize object from the XmlElement");
 
 				if(checkBoxSelectSB.Checked)
-					textBoxEpr.Text = ((OpenAttributeUriElement)request.Epr.Address).Value.ToString();
+					textBoxEpr.Text = request.Epr.Address.Value.ToString();
 				AddXmlFormattedTextToLB(listBoxResult, "");
 				EndpointReference epr = checkBoxSelectSB.Checked?null:new EndpointReference(new Uri(textBoxEpr.Text));
 

@@ -44,7 +44,7 @@ namespace WelvaLix.ServiceBus
 			if (element.HasAttributes) {
 				XmlAttribute pModeAttr = element.GetAttributeNode("mode");
 				if (pModeAttr != null) 
-					Mode = (WelvaLix.ServiceBus.Configuration.ConfigMode) Enum.ToObject(typeof(WelvaLix.ServiceBus.Configuration.ConfigMode), Enum.Parse(typeof(WelvaLix.ServiceBus.Configuration.ConfigMode), pModeAttr.InnerText, true));
+					Mode = (WelvaLix.ServiceBus.Configuration.ConfigMode) Enum.Parse(typeof(WelvaLix.ServiceBus.Configuration.ConfigMode), pModeAttr.InnerText, true);
 
 				Ref = element.GetAttribute("ref");
 			}

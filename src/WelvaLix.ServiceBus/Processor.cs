@@ -87,7 +87,7 @@ namespace WelvaLix.ServiceBus
 		#region Public Methods
 		public override void ProcessMessage(SoapEnvelope message)
 		{
-			string outstr = String.Format("Processor: ProcessMessage_Begin @ uri={0}\n", ((OpenAttributeUriElement)message.Context.Addressing.To).Value.ToString() );
+			string outstr = String.Format("Processor: ProcessMessage_Begin @ uri={0}\n", message.Context.Addressing.To.Value.ToString() );
 			Trace.WriteLine( Helper.OutputXmlLayout(outstr, message.OuterXml, "\n") );
 			
 			if( this.Config == null)
@@ -95,7 +95,7 @@ namespace WelvaLix.ServiceBus
 				ServiceConfig config = Helper.GetServiceConfig(message.Body);
 				if( config != null )
 				{
-					config.Epr = new EndpointReference( new Uri( ((OpenAttributeUriElement)message.Context.Addressing.To).Value.ToString() ) );
+					config.Epr = new EndpointReference( new Uri( message.Context.Addressing.To.Value.ToString() ) );
 					config.Type = this.GetType();
 					if( Config == null )
 						Config = config;
@@ -105,7 +105,7 @@ namespace WelvaLix.ServiceBus
 				else
 				{
 					if( WelvaLix.ServiceBus.ServiceBus.Bus != null && WelvaLix.ServiceBus.ServiceBus.Services.Config.Count > 0 )
-						Config = WelvaLix.ServiceBus.ServiceBus.Services.Config[ ((OpenAttributeUriElement)message.Context.Addressing.To).Value ] as ServiceConfig;
+						Config = WelvaLix.ServiceBus.ServiceBus.Services.Config[ message.Context.Addressing.To.Value ] as ServiceConfig;
 				}
 			}
 			
@@ -175,7 +175,7 @@ namespace WelvaLix.ServiceBus
 
 		protected override void Receive(SoapEnvelope envelope)
 		{
-			string outstr = String.Format("Processor[{0}]: RECEIVE @ uri={1}", this.Config.Name, ((OpenAttributeUriElement)envelope.Context.Addressing.To).Value.ToString() );
+			string outstr = String.Format("Processor[{0}]: RECEIVE @ uri={1}", this.Config.Name, envelope.Context.Addressing.To.Value.ToString() );
 			Trace.WriteLine( Helper.OutputXmlLayout(outstr, envelope.OuterXml, "\n") );
 
 			if( this.Config.EnableLog)

@@ -90,13 +90,13 @@ namespace WelvaLix.ServiceBus.Filters
 						if(message != null && message.Enable)
 						{
 							// Ext[addenvelope], default false
-							string addenvelope = Config.Ext["addenvelope"] as string;
+							string addenvelope = Config.Ext["addenvelope"];
 							if(addenvelope != null && addenvelope.ToLower() == "true")
 								message.MessageBody.Add(envelope.Envelope.Clone());
 							message.RelatesTo = envelope.Context.Addressing.RelatesTo;
 
 							ServiceBus.Request(message, null);
-							string remove = Config.Ext["remove"] as string; // default remove = true
+							string remove = Config.Ext["remove"]; // default remove = true
 							if(remove == null || remove !=null && remove.ToLower()=="true")
 								envelope.Header.RemoveChild(xmlMessage);
 						}
@@ -109,7 +109,7 @@ namespace WelvaLix.ServiceBus.Filters
 					if(defMsg!= null && defMsg.Enable)
 					{
 						// Ext[addenvelope], default false
-						string addenvelope = Config.Ext["addenvelope"] as string;
+						string addenvelope = Config.Ext["addenvelope"];
 						if(addenvelope != null && addenvelope.ToLower() == "true")
 							defMsg.MessageBody.Add(envelope.Envelope.Clone());
 						defMsg.RelatesTo = envelope.Context.Addressing.RelatesTo;
@@ -214,13 +214,13 @@ namespace WelvaLix.ServiceBus.Filters
 						if(message != null && message.Enable)
 						{
 							// Ext[addenvelope], default false
-							string addenvelope = Config.Ext["addenvelope"] as string;
+							string addenvelope = Config.Ext["addenvelope"];
 							if(addenvelope != null && addenvelope.ToLower() == "true")
 								message.MessageBody.Add(envelope.Envelope.Clone());
 							message.RelatesTo = envelope.Context.Addressing.RelatesTo;
 								
 							ServiceBus.Request(message, null);
-							string remove = Config.Ext["remove"] as string; // default remove = true
+							string remove = Config.Ext["remove"]; // default remove = true
 							if(remove == null || remove !=null && remove.ToLower()=="true")
 								envelope.Header.RemoveChild(xmlMessage);
 						}
@@ -233,7 +233,7 @@ namespace WelvaLix.ServiceBus.Filters
 					if(defMsg != null && defMsg.Enable)
 					{
 						// Ext[addenvelope], default false
-						string addenvelope = Config.Ext["addenvelope"] as string;
+						string addenvelope = Config.Ext["addenvelope"];
 						if(addenvelope != null && addenvelope.ToLower() == "true")
 							defMsg.MessageBody.Add(envelope.Envelope.Clone());
 						defMsg.RelatesTo = envelope.Context.Addressing.RelatesTo;
@@ -313,8 +313,8 @@ namespace WelvaLix.ServiceBus.Filters
 					ServiceConfig config = null;
 					if (Parent != null && Parent.Mode == ConfigMode.SingleCall && Config != null)
 					{
-						string txoption = Config.Ext["TxOption"]==null ? "RequiresNew" : Convert.ToString(Config.Ext["TxOption"]);
-						TransactionOption txopt = (TransactionOption)Enum.ToObject(typeof(TransactionOption), Enum.Parse(typeof(TransactionOption), txoption, true));
+						string txoption = Config.Ext["TxOption"]==null ? "RequiresNew" : Config.Ext["TxOption"];
+						TransactionOption txopt = (TransactionOption)Enum.Parse(typeof(TransactionOption), txoption, true);
 						switch(txopt)
 						{
 							case TransactionOption.Disabled:
@@ -323,10 +323,10 @@ namespace WelvaLix.ServiceBus.Filters
 							default:
 								config = new ServiceConfig();
 								config.Transaction = txopt;
-								config.TransactionDescription = Config.Ext["TxDesc"]==null ? "" : Convert.ToString(Config.Ext["TxDesc"]);
+								config.TransactionDescription = Config.Ext["TxDesc"]==null ? "" : Config.Ext["TxDesc"];
 								config.TransactionTimeout = Config.Ext["TxTimeout"]==null ? 60 : Convert.ToInt32(Config.Ext["TxTimeout"]);
 								
-								config.TrackingAppName = Config.Ext["TxTrackingAppName"]==null ? "" : Convert.ToString(Config.Ext["TxTrackingAppName"]);
+								config.TrackingAppName = Config.Ext["TxTrackingAppName"]==null ? "" : Config.Ext["TxTrackingAppName"];
 								config.TrackingEnabled = Config.Ext["TxTrackingEnable"]!=null && Convert.ToBoolean(Config.Ext["TxTrackingEnable"]);
 								
 								ServiceDomain.Enter(config);
@@ -470,8 +470,8 @@ namespace WelvaLix.ServiceBus.Filters
 					ServiceConfig config = null;
 					if (Parent != null && Parent.Mode == ConfigMode.SingleCall && Config != null)
 					{
-						string txoption = Config.Ext["TxOption"]==null ? "RequiresNew" : Convert.ToString(Config.Ext["TxOption"]);
-						TransactionOption txopt = (TransactionOption)Enum.ToObject(typeof(TransactionOption), Enum.Parse(typeof(TransactionOption), txoption, true));
+						string txoption = Config.Ext["TxOption"]==null ? "RequiresNew" : Config.Ext["TxOption"];
+						TransactionOption txopt = (TransactionOption)Enum.Parse(typeof(TransactionOption), txoption, true);
 						switch(txopt)
 						{
 							case TransactionOption.Disabled:
@@ -480,10 +480,10 @@ namespace WelvaLix.ServiceBus.Filters
 							default:
 								config = new ServiceConfig();
 								config.Transaction = txopt;
-								config.TransactionDescription = Config.Ext["TxDesc"]==null ? "" : Convert.ToString(Config.Ext["TxDesc"]);
+								config.TransactionDescription = Config.Ext["TxDesc"]==null ? "" : Config.Ext["TxDesc"];
 								config.TransactionTimeout = Config.Ext["TxTimeout"]==null ? 60 : Convert.ToInt32(Config.Ext["TxTimeout"]);
 								
-								config.TrackingAppName = Config.Ext["TxTrackingAppName"]==null ? "" : Convert.ToString(Config.Ext["TxTrackingAppName"]);
+								config.TrackingAppName = Config.Ext["TxTrackingAppName"]==null ? "" : Config.Ext["TxTrackingAppName"];
 								config.TrackingEnabled = Config.Ext["TxTrackingEnable"]!=null && Convert.ToBoolean(Config.Ext["TxTrackingEnable"]);
 								
 								ServiceDomain.Enter(config);
