@@ -27,11 +27,11 @@ namespace ServiceBusWinTester
 		private System.Windows.Forms.Panel panel2;
 		private System.Windows.Forms.ListBox listBoxResult;
 		private System.Windows.Forms.GroupBox groupBox1;
-		private System.Windows.Forms.Button buttonSendMessage;
+		private System.Windows.Forms.Button buttonSendRequest;
 		private System.Windows.Forms.GroupBox groupBox2;
 		private System.Windows.Forms.Button buttonReBoot;
 		private System.Windows.Forms.Button buttonClose;
-		private System.Windows.Forms.Button button2;
+		private System.Windows.Forms.Button buttonRegistered;
 		private System.Windows.Forms.Button buttonOpen;
 		private System.Windows.Forms.Button buttonConfigFile;
 		private int m_MaxNumberOfLBItems = 10000;
@@ -42,7 +42,7 @@ namespace ServiceBusWinTester
 		private System.Windows.Forms.Button buttonRemoveReference;
 		private System.Windows.Forms.Button buttonOpen1;
 		private System.Windows.Forms.ListBox listBox1;
-		private System.Windows.Forms.Button buttonSendMessage2;
+		private System.Windows.Forms.Button buttonSendRequestResponse;
 		private System.Windows.Forms.TabPage tabPageReferences;
 		private System.Windows.Forms.TabPage tabPageLogger;
 		private System.Windows.Forms.Panel panel3;
@@ -127,8 +127,8 @@ namespace ServiceBusWinTester
 			this.listBox1 = new System.Windows.Forms.ListBox();
 			this.panel2 = new System.Windows.Forms.Panel();
 			this.groupBox2 = new System.Windows.Forms.GroupBox();
-			this.buttonSendMessage2 = new System.Windows.Forms.Button();
-			this.buttonSendMessage = new System.Windows.Forms.Button();
+			this.buttonSendRequestResponse = new System.Windows.Forms.Button();
+			this.buttonSendRequest = new System.Windows.Forms.Button();
 			this.textBoxEpr = new System.Windows.Forms.TextBox();
 			this.checkBoxSelectSB = new System.Windows.Forms.CheckBox();
 			this.label1 = new System.Windows.Forms.Label();
@@ -136,7 +136,7 @@ namespace ServiceBusWinTester
 			this.buttonOpen1 = new System.Windows.Forms.Button();
 			this.buttonClose = new System.Windows.Forms.Button();
 			this.buttonConfigFile = new System.Windows.Forms.Button();
-			this.button2 = new System.Windows.Forms.Button();
+			this.buttonRegistered = new System.Windows.Forms.Button();
 			this.buttonReBoot = new System.Windows.Forms.Button();
 			this.buttonOpen = new System.Windows.Forms.Button();
 			this.panel1.SuspendLayout();
@@ -339,8 +339,8 @@ namespace ServiceBusWinTester
 			// 
 			this.groupBox2.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Left) 
 				| System.Windows.Forms.AnchorStyles.Right));
-			this.groupBox2.Controls.Add(this.buttonSendMessage2);
-			this.groupBox2.Controls.Add(this.buttonSendMessage);
+			this.groupBox2.Controls.Add(this.buttonSendRequestResponse);
+			this.groupBox2.Controls.Add(this.buttonSendRequest);
 			this.groupBox2.Controls.Add(this.textBoxEpr);
 			this.groupBox2.Controls.Add(this.checkBoxSelectSB);
 			this.groupBox2.Controls.Add(this.label1);
@@ -351,25 +351,25 @@ namespace ServiceBusWinTester
 			this.groupBox2.TabStop = false;
 			this.groupBox2.Text = "SendMessage to Epr";
 			// 
-			// buttonSendMessage2
+			// buttonSendRequestResponse
 			// 
-			this.buttonSendMessage2.Anchor = (System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Right);
-			this.buttonSendMessage2.Location = new System.Drawing.Point(324, 38);
-			this.buttonSendMessage2.Name = "buttonSendMessage2";
-			this.buttonSendMessage2.Size = new System.Drawing.Size(132, 22);
-			this.buttonSendMessage2.TabIndex = 4;
-			this.buttonSendMessage2.Text = "SendRequestResponse";
-			this.buttonSendMessage2.Click += new System.EventHandler(this.buttonSendMessage2_Click);
+			this.buttonSendRequestResponse.Anchor = (System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Right);
+			this.buttonSendRequestResponse.Location = new System.Drawing.Point(324, 38);
+			this.buttonSendRequestResponse.Name = "buttonSendRequestResponse";
+			this.buttonSendRequestResponse.Size = new System.Drawing.Size(132, 22);
+			this.buttonSendRequestResponse.TabIndex = 4;
+			this.buttonSendRequestResponse.Text = "SendRequestResponse";
+			this.buttonSendRequestResponse.Click += new System.EventHandler(this.buttonSendRequestResponse_Click);
 			// 
-			// buttonSendMessage
+			// buttonSendRequest
 			// 
-			this.buttonSendMessage.Anchor = (System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Right);
-			this.buttonSendMessage.Location = new System.Drawing.Point(220, 38);
-			this.buttonSendMessage.Name = "buttonSendMessage";
-			this.buttonSendMessage.Size = new System.Drawing.Size(100, 22);
-			this.buttonSendMessage.TabIndex = 4;
-			this.buttonSendMessage.Text = "SendRequest";
-			this.buttonSendMessage.Click += new System.EventHandler(this.buttonSendMessage_Click);
+			this.buttonSendRequest.Anchor = (System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Right);
+			this.buttonSendRequest.Location = new System.Drawing.Point(220, 38);
+			this.buttonSendRequest.Name = "buttonSendRequest";
+			this.buttonSendRequest.Size = new System.Drawing.Size(100, 22);
+			this.buttonSendRequest.TabIndex = 4;
+			this.buttonSendRequest.Text = "SendRequest";
+			this.buttonSendRequest.Click += new System.EventHandler(this.buttonSendRequest_Click);
 			// 
 			// textBoxEpr
 			// 
@@ -408,7 +408,7 @@ namespace ServiceBusWinTester
 			this.groupBox3.Controls.Add(this.buttonOpen1);
 			this.groupBox3.Controls.Add(this.buttonClose);
 			this.groupBox3.Controls.Add(this.buttonConfigFile);
-			this.groupBox3.Controls.Add(this.button2);
+			this.groupBox3.Controls.Add(this.buttonRegistered);
 			this.groupBox3.Controls.Add(this.buttonReBoot);
 			this.groupBox3.Location = new System.Drawing.Point(468, -2);
 			this.groupBox3.Name = "groupBox3";
@@ -447,15 +447,15 @@ namespace ServiceBusWinTester
 			this.buttonConfigFile.Text = "ConfigFile";
 			this.buttonConfigFile.Click += new System.EventHandler(this.buttonConfigFile_Click);
 			// 
-			// button2
+			// buttonRegistered
 			// 
-			this.button2.Anchor = (System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Right);
-			this.button2.Location = new System.Drawing.Point(10, 38);
-			this.button2.Name = "button2";
-			this.button2.Size = new System.Drawing.Size(112, 22);
-			this.button2.TabIndex = 0;
-			this.button2.Text = "GetReceivers";
-			this.button2.Click += new System.EventHandler(this.buttonRegistered_Click);
+			this.buttonRegistered.Anchor = (System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Right);
+			this.buttonRegistered.Location = new System.Drawing.Point(10, 38);
+			this.buttonRegistered.Name = "buttonRegistered";
+			this.buttonRegistered.Size = new System.Drawing.Size(112, 22);
+			this.buttonRegistered.TabIndex = 0;
+			this.buttonRegistered.Text = "GetReceivers";
+			this.buttonRegistered.Click += new System.EventHandler(this.buttonRegistered_Click);
 			// 
 			// buttonReBoot
 			// 
@@ -835,7 +835,7 @@ namespace ServiceBusWinTester
 			}
 		}
 
-		private void buttonSendMessage_Click(object sender, System.EventArgs e)
+		private void buttonSendRequest_Click(object sender, System.EventArgs e)
 		{
 			try
 			{
@@ -888,7 +888,7 @@ namespace ServiceBusWinTester
 			fun.EndInvoke(ar);
 		}
 
-		private void buttonSendMessage2_Click(object sender, System.EventArgs e)
+		private void buttonSendRequestResponse_Click(object sender, System.EventArgs e)
 		{
 			try
 			{

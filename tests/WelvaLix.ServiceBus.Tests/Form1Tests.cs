@@ -139,13 +139,13 @@ namespace WelvaLix.ServiceBus.Tests
 				Assert.Contains("Services have been opened.", Lines());
 				int echo = Logged("EchoService::Receive"), manager = Logged("ServiceBusManager::Receive");
 				Key("rksb:SendMessage.Test");
-				Click("buttonSendMessage_Click");
+				Click("buttonSendRequest_Click");
 				WaitFor(() => Logged("EchoService::Receive") > echo, "EchoService's log");
 				Ui(() => { own.Checked = false; Field<TextBox>("textBoxEpr").Text = "soap.tcp://localhost:8888/ServiceBusManager"; });
-				Click("buttonSendMessage_Click");
+				Click("buttonSendRequest_Click");
 				WaitFor(() => Logged("ServiceBusManager::Receive") > manager, "ServiceBusManager's log");
 				Key("");
-				Click("buttonSendMessage_Click");
+				Click("buttonSendRequest_Click");
 				Assert.Contains("The SendMessage reference is null", Lines());
 			}
 			finally
@@ -163,7 +163,7 @@ namespace WelvaLix.ServiceBus.Tests
 			try
 			{
 				Key("rksb:SendMessage.Test");
-				Click("buttonSendMessage2_Click");
+				Click("buttonSendRequestResponse_Click");
 				WaitForLine("Echo: Hello ServiceBus");
 			}
 			finally
