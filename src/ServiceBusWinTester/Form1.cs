@@ -68,8 +68,6 @@ namespace ServiceBusWinTester
 
 			try
 			{
-				ClientsConfiguration con;
-				con = System.Configuration.ConfigurationSettings.GetConfig("tpsb:Clients") as ClientsConfiguration;
 				ServiceBus.Load("main");
 
 				WinFormSink winformSink = new WinFormSink(ServiceBus.References.GetXmlElement("Service", "WinFormSink"));
@@ -585,7 +583,6 @@ namespace ServiceBusWinTester
 					text.AppendFormat(" {0}=\"{1}\" ", element.Attributes[i].LocalName, element.Attributes[i].Value);
 			}
 			TreeNode newnode = new TreeNode(text.ToString());
-			int j = element.ChildNodes.Count;
 			if(element.HasChildNodes)
 			{
 				foreach(XmlNode xnode in element.ChildNodes)

@@ -26,10 +26,6 @@ namespace WelvaLix.ServiceBus
 			if (document == null) 
 				throw new ArgumentNullException("document");
 
-			XmlNamespaceManager nsmgr = new XmlNamespaceManager(document.NameTable);
-			nsmgr.AddNamespace("wsa", "http://schemas.xmlsoap.org/ws/2004/03/addressing");
-			nsmgr.AddNamespace("rksb", "http://www.welvalix.net/schemas/sb/2004/08/servicebus");
-
 			XmlElement element = base.GetXml(document);
 			element.SetAttribute("mode", Mode.ToString());
 			return element;

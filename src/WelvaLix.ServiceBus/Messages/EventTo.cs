@@ -62,10 +62,6 @@ namespace WelvaLix.ServiceBus.Messages
 			if( document == null )
 				throw new ArgumentNullException("document");
 
-			XmlNamespaceManager nsmgr=new XmlNamespaceManager(document.NameTable);
-            nsmgr.AddNamespace("wsa", "http://schemas.xmlsoap.org/ws/2004/03/addressing");
-            nsmgr.AddNamespace("rksb", "http://www.welvalix.net/schemas/sb/2004/08/servicebus");
-
 			XmlElement root=document.CreateElement("rksb", "EventTo", "http://www.welvalix.net/schemas/sb/2004/08/servicebus" );
 
 			if( RefName != null)
@@ -85,10 +81,6 @@ namespace WelvaLix.ServiceBus.Messages
 
 			if( element.LocalName != "EventTo"  || element.NamespaceURI != "http://www.welvalix.net/schemas/sb/2004/08/servicebus")
 				throw new ArgumentException("Invalid Element");
-
-			XmlNamespaceManager nsmgr=new XmlNamespaceManager(element.OwnerDocument.NameTable);
-            nsmgr.AddNamespace("wsa", "http://schemas.xmlsoap.org/ws/2004/03/addressing");
-            nsmgr.AddNamespace("rksb", "http://www.welvalix.net/schemas/sb/2004/08/servicebus");
 
             if (element.HasAttributes)
             {
